@@ -143,6 +143,8 @@ namespace LanleTor
                 return false;
             }
 
+            rk.Close();
+
             if (oEncodedData is byte[])
             {
                 //cargamos la configuracion
@@ -265,6 +267,7 @@ namespace LanleTor
             {
                 rk = Registry.LocalMachine.CreateSubKey(_registryKey);
                 rk.SetValue(_registrySettings, encodedData);
+                rk.Close();
             }
             catch (Exception ex)
             {

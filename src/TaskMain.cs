@@ -30,6 +30,7 @@ namespace LanleTor
             Config = new Config();
             Listener = new Listener(this);
             PipeServer = new PipeLine.PipeServer(this); 
+            PipeServer.OnLog += WriteMessage;
 
             Log = new Log("Log", "MainService");
         }

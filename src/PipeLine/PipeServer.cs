@@ -58,6 +58,8 @@ namespace LanleTor.PipeLine
             OnLog?.Invoke("Service: start listening...");
             using (var pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
+                // Under Mono a pending wait for a connection ignores the token; closing the pipe ends it.
+                _cancellationToken.Register(pipeServer.Dispose);
                 // Each pass handles one request: connect, read once, maybe answer, disconnect.
                 while (true)
                 {

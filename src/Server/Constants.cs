@@ -2,6 +2,8 @@ namespace LanleTor.Server
 {
     class Constants
     {
+        internal const string DefaultIP = "0.0.0.0";
+
         internal const string Option_SerialNumber = "~SerialNumber";
         internal const string Option_IPAddress = "IPAddress";
         internal const string Option_DeviceType = "DeviceType";
@@ -34,12 +36,15 @@ namespace LanleTor.Server
         internal const string Table_Transaction = "transaction";
 
         internal const string QueryParameter_SN = "SN";
+        internal const string QueryParameter_Table = "table";
         internal const string QueryParameter_Type = "type";
         internal const string QueryParameter_TableName = "tablename";
         internal const string QueryParameter_CommandId = "cmdid";
         internal const string QueryParameter_Count = "count";
         internal const string QueryParameter_DateTime = "DateTime";
         internal const string QueryParameter_ServerTZ = "ServerTZ";
+
+        internal const string TypeTime = "time";
 
         internal const string QueryType_Options = "options";
         internal const string QueryType_Count = "count";
@@ -48,6 +53,21 @@ namespace LanleTor.Server
         internal const string QueryType_RtLog = "rtlog";
 
         internal const string Command_GetOptions = "GET OPTIONS";
+
+        // The server's settings, answered to a terminal's first contact and push request
+        internal const string PushSettings = "ErrorDelay=30\nRequestDelay=2\nTransTimes=00:00\nTransInterval=1\nTransTables=User Transaction\nRealtime=1\nTimeoutSec=10";
+
+        // Fields of a device's command reply: ID=..&Return=..&CMD=..
+        internal const string ID = "ID";
+        internal const string Return = "Return";
+
+        // Real-time attendance records (rtlog)
+        internal const char RtLog_RecordSeparatorChar = '\n';
+        internal const char RtLog_TagValueSeparatorChar = '\t';
+        internal const string RtLog_TimeTag = "time";
+        internal const string RtLog_PinTag = "pin";
+        internal const string RtLog_EventTag = "event";
+        internal const string RtLog_Temperature = "temperature";
 
         internal const string SolnovanParameter_SN = "sn";
         internal const string SolnovanParameter_IP = "ip";

@@ -30,7 +30,7 @@ namespace LanleTor.Server
             }
             else
             {
-                responseContent = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._99);
+                responseContent = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.RequestNotImplemented);
             }
             
             await response.WriteAllAsync(responseContent, "text/plain");

@@ -32,7 +32,7 @@ namespace LanleTor.Server
 
         private bool _bStopBackgroundWorker;
 
-        private Record _lastRecord;
+        private Record _lastRecord = new Record();
 
         internal ZkDeviceCounts Counts { get; set; }
 
@@ -226,7 +226,7 @@ namespace LanleTor.Server
             // The search is case-insensitive, but the options text is cut from the original body
             // so that its case is kept.
             string bodyUpper = body.ToUpper();
-            string key = string.Format("RETURN=0&CMD={0}", Constants.OPTIONS_GET);
+            string key = string.Format("RETURN=0&CMD={0}", Constants.Command_GetOptions);
             int index = bodyUpper.IndexOf(key);
 
             if(index > -1)
@@ -292,15 +292,15 @@ namespace LanleTor.Server
                 return;
             }
 
-            if (queryData.Type.Equals(Constants.ZkQueryOptions, StringComparison.OrdinalIgnoreCase))
+            if (queryData.Type.Equals(Constants.QueryType_Options, StringComparison.OrdinalIgnoreCase))
             {
                 this.QueryData_Options(queryData);
             }
-            else if (queryData.Type.Equals(Constants.ZkQueryCount, StringComparison.OrdinalIgnoreCase))
+            else if (queryData.Type.Equals(Constants.QueryType_Count, StringComparison.OrdinalIgnoreCase))
             {
                 this.QueryData_Count(queryData);
             }
-            else if (queryData.Type.Equals(Constants.ZkQueryTableData, StringComparison.OrdinalIgnoreCase))
+            else if (queryData.Type.Equals(Constants.QueryType_TableData, StringComparison.OrdinalIgnoreCase))
             {
                 this.QueryData_TableName(queryData);
             }
@@ -330,27 +330,27 @@ namespace LanleTor.Server
                 return;
             }
 
-            if (queryData.TableName.Equals(Constants.CountBioPhoto))
+            if (queryData.TableName.Equals(Constants.Table_BioPhoto))
             {
-                this.Counts.BioPhotos = Tool.GetIntegerParameter(Constants.CountBioPhoto, queryData.Body);
+                this.Counts.BioPhotos = Tool.GetIntegerParameter(Constants.Table_BioPhoto, queryData.Body);
 
                 if (this.Counts.BioPhotos < 0)
                 {
                     this.Counts.BioPhotos = 0;
                 }
             }
-            else if (queryData.TableName.Equals(Constants.CountBioData))
+            else if (queryData.TableName.Equals(Constants.Table_BioData))
             {
-                this.Counts.BioData = Tool.GetIntegerParameter(Constants.CountBioData, queryData.Body);
+                this.Counts.BioData = Tool.GetIntegerParameter(Constants.Table_BioData, queryData.Body);
 
                 if (this.Counts.BioData < 0)
                 {
                     this.Counts.BioData = 0;
                 }
             }
-            else if (queryData.TableName.Equals(Constants.CountUsers))
+            else if (queryData.TableName.Equals(Constants.Table_User))
             {
-                this.Counts.Users = Tool.GetIntegerParameter(Constants.CountUsers, queryData.Body);
+                this.Counts.Users = Tool.GetIntegerParameter(Constants.Table_User, queryData.Body);
 
                 if (this.Counts.Users < 0)
                 {
@@ -378,7 +378,7 @@ namespace LanleTor.Server
         /// </summary>
         private void QueryData_TableName(ZKQueryData queryData)
         {
-            if (queryData.TableName.Equals(Constants.ZkTable_BioData))
+            if (queryData.TableName.Equals(Constants.Table_BioData))
             {
                 if (this.OnLog != null)
                 {
@@ -407,7 +407,7 @@ namespace LanleTor.Server
                     this.OnLog(info.ToString());
                 }
             }
-            else if (queryData.TableName.Equals(Constants.ZkTable_User) || queryData.TableName.Equals(Constants.ZkTable_UserAuthorize))
+            else if (queryData.TableName.Equals(Constants.Table_User) || queryData.TableName.Equals(Constants.Table_UserAuthorize))
             {
                 if (this.OnLog != null)
                 {
@@ -425,7 +425,7 @@ namespace LanleTor.Server
                     this.OnLog(info.ToString());
                 }
             }
-            else if (queryData.TableName.Equals(Constants.ZkTable_Transaction))
+            else if (queryData.TableName.Equals(Constants.Table_Transaction))
             {
                 StringBuilder info = new StringBuilder();
                 info.AppendLine(string.Format("Device SN: {0}", Options.SerialNumber));
@@ -451,9 +451,9 @@ namespace LanleTor.Server
 
             string type = "unknown";
 
-            if (request.QueryString.ContainsKey(Constants.Type))
+            if (request.QueryString.ContainsKey(Constants.QueryParameter_Type))
             {
-                type = request.QueryString[Constants.Type];
+                type = request.QueryString[Constants.QueryParameter_Type];
             }
 
             if (string.IsNullOrWhiteSpace(type))
@@ -468,8 +468,8 @@ namespace LanleTor.Server
             if (type.Equals(Constants.TypeTime))
             {
                 result = string.Format("{0}={1}\t{2}={3}", 
-                    Constants.DateTime, Tool.Current_GMT_Time_ToDeviceTime, 
-                    Constants.ServerTimezone, Tool.Current_GMT_Time_ToDeviceTZ);
+                    Constants.QueryParameter_DateTime, Tool.Current_GMT_Time_ToDeviceTime, 
+                    Constants.QueryParameter_ServerTZ, Tool.Current_GMT_Time_ToDeviceTZ);
             }
 
             if (this.OnLog != null)
@@ -489,7 +489,7 @@ namespace LanleTor.Server
         /// </summary>
         public void SolnovanRequest(SolnovanType type, string body, out string result)
         {
-            result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._111);
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.NotConnected);
 
             // some requests are cleared before processing
             this.BeforeRequest(type);
@@ -500,7 +500,7 @@ namespace LanleTor.Server
                 return;
             }
 
-            result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._99);
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.RequestNotImplemented);
 
             switch(type)
             {
@@ -557,7 +557,7 @@ namespace LanleTor.Server
 
         private void RequestSerialNumber(out string result)
         {
-            result = string.Format("{0}={1}\t{2}={3}", Constants.Result, (int)SolnovanResult._0, Constants.SerialNumber, this.Options.SerialNumber);
+            result = string.Format("{0}={1}\t{2}={3}", Constants.SolnovanParameter_Result, (int)SolnovanResult.Success, Constants.SolnovanParameter_SN, this.Options.SerialNumber);
         }
 
         /// <summary>
@@ -568,7 +568,7 @@ namespace LanleTor.Server
         {
             if(string.IsNullOrWhiteSpace(body))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -576,21 +576,21 @@ namespace LanleTor.Server
 
             if (parameters == null || parameters.Length != 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             string tableName = string.Empty;
 
-            if (!Tool.TryParseStringParameter(Constants.TableName, parameters[0], out tableName))
+            if (!Tool.TryParseStringParameter(Constants.SolnovanParameter_TableName, parameters[0], out tableName))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             if (string.IsNullOrWhiteSpace(tableName))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -599,7 +599,7 @@ namespace LanleTor.Server
             ZKDeviceCommands pkg = null;
 
             // "All" queues four count queries in one package, and only the last is marked final.
-            if (tableName.Equals(Constants.CommandTable_All))
+            if (tableName.Equals(Constants.SolnovanParameter_TableAll))
             {
                 this.Counts.Clear();
                 id = this.NextPackageId;
@@ -609,28 +609,28 @@ namespace LanleTor.Server
                 pkg.AddCommand(this.NextCommandId, Constants.CountQuery_BioPhoto);
                 pkg.AddCommand(this.NextCommandId, Constants.CountQuery_BioData, true);
             }
-            else if (tableName.Equals(Constants.CommandTable_User))
+            else if (tableName.Equals(Constants.SolnovanParameter_TableUser))
             {
                 this.Counts.Users = 0;
                 id = this.NextPackageId;
                 pkg = new ZKDeviceCommands(id);
                 pkg.AddCommand(this.NextCommandId, Constants.CountQuery_Users, true);
             }
-            else if (tableName.Equals(Constants.CommandTable_BioData))
+            else if (tableName.Equals(Constants.SolnovanParameter_TableBioData))
             {
                 this.Counts.BioData = 0;
                 id = this.NextPackageId;
                 pkg = new ZKDeviceCommands(id);
                 pkg.AddCommand(this.NextCommandId, Constants.CountQuery_BioData, true);
             }
-            else if (tableName.Equals(Constants.CommandTable_BioPhoto))
+            else if (tableName.Equals(Constants.SolnovanParameter_TableBioPhoto))
             {
                 this.Counts.BioPhotos = 0;
                 id = this.NextPackageId;
                 pkg = new ZKDeviceCommands(id);
                 pkg.AddCommand(this.NextCommandId, Constants.CountQuery_BioPhoto, true);
             }
-            else if (tableName.Equals(Constants.CommandTable_UserPicture))
+            else if (tableName.Equals(Constants.SolnovanParameter_TablePicture))
             {
                 this.Counts.UserPictures = 0;
                 id = this.NextPackageId;
@@ -639,13 +639,13 @@ namespace LanleTor.Server
             }
             else
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             this.Commands.Add(pkg);
             // Code 101 together with the package id. The caller polls RequestResult with that id.
-            result = string.Format("{0}={1}\t{2}={3}", Constants.Result, (int)SolnovanResult._101, Constants.PackageId, id);
+            result = string.Format("{0}={1}\t{2}={3}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InProgess, Constants.SolnovanParameter_PackageId, id);
         }
 
         /// <summary>
@@ -656,7 +656,7 @@ namespace LanleTor.Server
         {
             if (string.IsNullOrWhiteSpace(body))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -664,19 +664,19 @@ namespace LanleTor.Server
 
             if (parameters == null || parameters.Length != 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             int id = 0;
 
-            if (!Tool.TryParseIntegerParameter(Constants.PackageId, parameters[0], out id) || id < 1)
+            if (!Tool.TryParseIntegerParameter(Constants.SolnovanParameter_PackageId, parameters[0], out id) || id < 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
-            result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._0);
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.Success);
 
             foreach(var pkg in this.Commands)
             {
@@ -703,7 +703,7 @@ namespace LanleTor.Server
         {
             if (string.IsNullOrWhiteSpace(body))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -712,7 +712,7 @@ namespace LanleTor.Server
 
             if (lines == null || lines.Length < 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -729,43 +729,43 @@ namespace LanleTor.Server
             {
                 // StartsWith checks are done in this order, so a key that is a prefix of another
                 // key listed below it would take that line.
-                if (line.StartsWith(Constants.UserId))
+                if (line.StartsWith(Constants.SolnovanParameter_UserId))
                 {
-                    Tool.TryParseStringParameter(Constants.UserId, line, out userId);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_UserId, line, out userId);
                 }
-                else if (line.StartsWith(Constants.Picture))
+                else if (line.StartsWith(Constants.SolnovanParameter_Picture))
                 {
-                    Tool.TryParseStringParameter(Constants.Picture, line, out picture);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_Picture, line, out picture);
                 }
-                else if(line.StartsWith(Constants.PalmTemplates))
+                else if(line.StartsWith(Constants.SolnovanParameter_PalmTemplates))
                 {
-                    Tool.TryParseStringParameter(Constants.PalmTemplates, line, out palmTemplates);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_PalmTemplates, line, out palmTemplates);
                 }
-                else if (line.StartsWith(Constants.Template1))
+                else if (line.StartsWith(Constants.SolnovanParameter_Template1))
                 {
-                    Tool.TryParseStringParameter(Constants.Template1, line, out template1);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_Template1, line, out template1);
                 }
-                else if (line.StartsWith(Constants.Template2))
+                else if (line.StartsWith(Constants.SolnovanParameter_Template2))
                 {
-                    Tool.TryParseStringParameter(Constants.Template2, line, out template2);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_Template2, line, out template2);
                 }
-                else if (line.StartsWith(Constants.Name))
+                else if (line.StartsWith(Constants.SolnovanParameter_Name))
                 {
-                    Tool.TryParseStringParameter(Constants.Name, line, out name);
+                    Tool.TryParseStringParameter(Constants.SolnovanParameter_Name, line, out name);
                 }
-                else if (line.StartsWith(Constants.Admin))
+                else if (line.StartsWith(Constants.SolnovanParameter_Admin))
                 {
-                    Tool.TryParseIntegerParameter(Constants.Admin, line, out admin);
+                    Tool.TryParseIntegerParameter(Constants.SolnovanParameter_Admin, line, out admin);
                 }
-                else if (line.StartsWith(Constants.Delete))
+                else if (line.StartsWith(Constants.SolnovanParameter_Delete))
                 {
-                    Tool.TryParseIntegerParameter(Constants.Delete, line, out deleteFirst);
+                    Tool.TryParseIntegerParameter(Constants.SolnovanParameter_Delete, line, out deleteFirst);
                 }
             }
 
             if(string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(name))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -788,7 +788,7 @@ namespace LanleTor.Server
             if (HasFieldSeparator(userId) || HasFieldSeparator(name) || HasFieldSeparator(picture) ||
                 HasFieldSeparator(template1) || HasFieldSeparator(template2))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -798,22 +798,22 @@ namespace LanleTor.Server
             // the update starts from an empty user.
             if (deleteFirst == 1)
             {
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_UserAuthorize, userId));
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_BioData, userId));
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_User, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_UserAuthorize, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_BioData, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_User, userId));
             }
 
             // The user id is also sent as CardNo. The access group and time range are fixed
             // values.
             var cmd = string.Format("DATA UPDATE {0} CardNo={1}\tPin={1}\tPassword=\tGroup=1\tStartTime=0\tEndTime=0\tName={2}\tPrivilege={3}",
-                Constants.ZkTable_User, userId, name, admin);
+                Constants.Table_User, userId, name, admin);
 
             commands.Add(cmd);
             cmd = string.Empty;
 
             if(Options.SupportedFingers && !string.IsNullOrWhiteSpace(template1))
             {
-                cmd = string.Format("DATA UPDATE {0} Pin={1}\tFingerID=0\tValid=1\tTemplate={2}", Constants.ZkTable_TemplateV10, userId, template1);
+                cmd = string.Format("DATA UPDATE {0} Pin={1}\tFingerID=0\tValid=1\tTemplate={2}", Constants.Table_FingerTemplate, userId, template1);
             }
 
             if (Options.SupportedFingers && !string.IsNullOrWhiteSpace(template2))
@@ -822,7 +822,7 @@ namespace LanleTor.Server
                 // is sent on its own.
                 if(string.IsNullOrWhiteSpace(cmd))
                 {
-                    cmd = string.Format("DATA UPDATE {0} Pin={1}\tFingerID=1\tValid=1\tTemplate={2}", Constants.ZkTable_TemplateV10, userId, template2);
+                    cmd = string.Format("DATA UPDATE {0} Pin={1}\tFingerID=1\tValid=1\tTemplate={2}", Constants.Table_FingerTemplate, userId, template2);
                 }
                 else
                 {
@@ -836,14 +836,14 @@ namespace LanleTor.Server
             }
 
             // The authorisation row is always queued, with timezone id 1.
-            cmd = string.Format("DATA UPDATE {0} Pin={1}\tAuthorizeTimezoneId=1", Constants.ZkTable_UserAuthorize, userId);
+            cmd = string.Format("DATA UPDATE {0} Pin={1}\tAuthorizeTimezoneId=1", Constants.Table_UserAuthorize, userId);
             commands.Add(cmd);
 
             if (Options.SupportedFace && !string.IsNullOrWhiteSpace(picture))
             {
                 // Size is the length of the picture string as received.
                 cmd = string.Format("DATA UPDATE {0} PIN={1}\tType=9\tFormat=0\tSize={2}\tContent={3}",
-                    Constants.ZkTable_BioPhoto, userId, picture.Length, picture);
+                    Constants.Table_BioPhoto, userId, picture.Length, picture);
                 commands.Add(cmd);
             }
 
@@ -881,18 +881,18 @@ namespace LanleTor.Server
             // cleared or its result is read.
             if (!this.AddCommands(commands, false, out id))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
-            result = string.Format("{0}={1}\t{2}={3}", Constants.Result, (int)SolnovanResult._101, Constants.PackageId, id);
+            result = string.Format("{0}={1}\t{2}={3}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InProgess, Constants.SolnovanParameter_PackageId, id);
         }
 
         private void RequestDeleteUser(string body, out string result)
         {
             if (string.IsNullOrWhiteSpace(body))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -900,15 +900,15 @@ namespace LanleTor.Server
 
             if(parameters == null || parameters.Length != 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             string userId = string.Empty;
 
-            if(!Tool.TryParseStringParameter(Constants.UserId, parameters[0], out userId) || string.IsNullOrWhiteSpace(userId))
+            if(!Tool.TryParseStringParameter(Constants.SolnovanParameter_UserId, parameters[0], out userId) || string.IsNullOrWhiteSpace(userId))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -916,7 +916,7 @@ namespace LanleTor.Server
 
             if (HasFieldSeparator(userId))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -926,26 +926,26 @@ namespace LanleTor.Server
             // order as a single delete.
             if(userId.Equals("*"))
             {
-                commands.Add(string.Format("DATA DELETE {0} *", Constants.ZkTable_UserAuthorize));
-                commands.Add(string.Format("DATA DELETE {0} *", Constants.ZkTable_BioData));
-                commands.Add(string.Format("DATA DELETE {0} *", Constants.ZkTable_User));
+                commands.Add(string.Format("DATA DELETE {0} *", Constants.Table_UserAuthorize));
+                commands.Add(string.Format("DATA DELETE {0} *", Constants.Table_BioData));
+                commands.Add(string.Format("DATA DELETE {0} *", Constants.Table_User));
             }
             else
             {
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_UserAuthorize, userId));
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_BioData, userId));
-                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.ZkTable_User, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_UserAuthorize, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_BioData, userId));
+                commands.Add(string.Format("DATA DELETE {0} Pin={1}", Constants.Table_User, userId));
             }
 
             int id = 0;
 
             if (!this.AddCommands(commands, false, out id))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
-            result = string.Format("{0}={1}\t{2}={3}", Constants.Result, (int)SolnovanResult._101, Constants.PackageId, id);
+            result = string.Format("{0}={1}\t{2}={3}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InProgess, Constants.SolnovanParameter_PackageId, id);
         }
 
         /// <summary>
@@ -963,9 +963,9 @@ namespace LanleTor.Server
         private void RequestCapacity(string body, out string result)
         {
             result = string.Format("{0}={1}\t{2}={3}\t{4}={5}\t{6}={7}\t{8}={9}",
-                Constants.Result, (int)SolnovanResult._0, Constants.MaxPhotoCount, this.Options.MaxBioPhotoCount,
-                Constants.MaxFpCount, this.Options.MaxFingerCount, Constants.MaxUserCount, this.Options.MaxUserCount, 
-                Constants.MaxPalmCount, this.Options.MaxPalmCount);
+                Constants.SolnovanParameter_Result, (int)SolnovanResult.Success, Constants.SolnovanParameter_CapacityBioPhotos, this.Options.MaxBioPhotoCount,
+                Constants.SolnovanParameter_CapacityFingerPrints, this.Options.MaxFingerCount, Constants.SolnovanParameter_CapacityUsers, this.Options.MaxUserCount, 
+                Constants.SolnovanParameter_CapacityPalm, this.Options.MaxPalmCount);
         }
 
         /// <summary>
@@ -977,7 +977,7 @@ namespace LanleTor.Server
         {
             if (string.IsNullOrWhiteSpace(body))
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -985,15 +985,15 @@ namespace LanleTor.Server
 
             if (parameters == null || parameters.Length != 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
             int packageId = 0;
 
-            if (!Tool.TryParseIntegerParameter(Constants.PackageId, parameters[0], out packageId) || packageId < 1)
+            if (!Tool.TryParseIntegerParameter(Constants.SolnovanParameter_PackageId, parameters[0], out packageId) || packageId < 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._2);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InvalidParameter);
                 return;
             }
 
@@ -1001,17 +1001,17 @@ namespace LanleTor.Server
 
             if(package == null)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._102);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.PackageNotFound);
                 return;
             }
 
             if(!package.Done)
             { 
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._101);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.InProgess);
                 return;
             }
 
-            result = string.Format("{0}={1}", Constants.Result, (int)Tool.ZkResultToSolnovanResult(package.ExecutionResult));
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)Tool.ZkResultToSolnovanResult(package.ExecutionResult));
 
             if(package.ExecutionResult != 0)
             {
@@ -1042,11 +1042,11 @@ namespace LanleTor.Server
 
             if (command.Equals(Constants.CountQuery_BioData))
             {
-                result += string.Format("\t{0}={1}", Constants.CountBioData, this.Counts.BioData);
+                result += string.Format("\t{0}={1}", Constants.Table_BioData, this.Counts.BioData);
             }
             else if (command.Equals(Constants.CountQuery_BioPhoto))
             {
-                result += string.Format("\t{0}={1}", Constants.CountBioPhoto, this.Counts.BioPhotos);
+                result += string.Format("\t{0}={1}", Constants.Table_BioPhoto, this.Counts.BioPhotos);
             }
             else if (command.Equals(Constants.CountQuery_UserPictures))
             {
@@ -1054,7 +1054,7 @@ namespace LanleTor.Server
             }
             else if (command.Equals(Constants.CountQuery_Users))
             {
-                result += string.Format("\t{0}={1}", Constants.CountUsers, this.Counts.Users);
+                result += string.Format("\t{0}={1}", Constants.Table_User, this.Counts.Users);
             }
         }
 
@@ -1063,7 +1063,7 @@ namespace LanleTor.Server
         /// </summary>
         private void RequestSetDateTime(string body, out string result)
         {
-            result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._7);
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.NotSupported);
         }
 
         /// <summary>
@@ -1089,25 +1089,25 @@ namespace LanleTor.Server
         private void RequestStartPalmEnrolment(out string result)
         {
             this.PalmTemplates.Clear();
-            result = string.Format("{0}={1}", Constants.Result, this.Options.SupportedPalm ? (int)SolnovanResult._0 : (int)SolnovanResult._7);
+            result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, this.Options.SupportedPalm ? (int)SolnovanResult.Success : (int)SolnovanResult.NotSupported);
         }
 
         private void RequestGetPalmTemplates(out string result)
         {
             if(!this.Options.SupportedPalm)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._7);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.NotSupported);
                 return;
             }
 
             // Code 108 means no palm template has been captured since enrolment started.
             if (this.PalmTemplates == null || this.PalmTemplates.Templates == null || this.PalmTemplates.Templates.Count < 1)
             {
-                result = string.Format("{0}={1}", Constants.Result, (int)SolnovanResult._108);
+                result = string.Format("{0}={1}", Constants.SolnovanParameter_Result, (int)SolnovanResult.ReadDataError);
                 return;
             }
 
-            result = string.Format("{0}={1}\t{2}={3}", Constants.Result, (int)SolnovanResult._0, Constants.PalmTemplates, this.PalmTemplates.ToBase64String());
+            result = string.Format("{0}={1}\t{2}={3}", Constants.SolnovanParameter_Result, (int)SolnovanResult.Success, Constants.SolnovanParameter_PalmTemplates, this.PalmTemplates.ToBase64String());
         }
 
 

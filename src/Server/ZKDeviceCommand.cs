@@ -26,7 +26,7 @@ namespace LanleTor.Server
         /// </summary>
         internal string ToZKCommand(ZKDeviceOptions options)
         {
-            if(options.CommandType == CommandType.Standard)
+            if(options.CommandType == ZKDeviceCommandType.NoPrefix)
             {
                 return string.Format("C:{0}:{1}", this.ID, this.Command);
             }

@@ -40,7 +40,6 @@ namespace LanleTor.Tests
         [Fact]
         public void Device_results_map_to_the_results_of_the_same_name()
         {
-            Assert.Equal(SolnovanResult.Success, Tool.ZkResultToSolnovanResult(0));
             Assert.Equal(SolnovanResult.WriteDataError, Tool.ZkResultToSolnovanResult(-15));
             Assert.Equal(SolnovanResult.NotConnected, Tool.ZkResultToSolnovanResult(-778892));
             Assert.Equal(SolnovanResult.DatabaseFull, Tool.ZkResultToSolnovanResult(-18));

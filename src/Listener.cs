@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
+using System.IO;
+using System.Reflection;
 using NetFwTypeLib;
 using Ceen.Httpd.Handler;
 using Ceen.Httpd;
@@ -71,7 +73,7 @@ namespace LanleTor
                 .AddRoute("/iclock/ping", new Server.ZkRequestPing())
                 .AddRoute("/iclock/rtdata", new Server.ZkRequestRtData())
                 .AddRoute("/solnovan_command", new Server.SolnovanRequest())
-                .AddRoute(new FileHandler("."));
+                .AddRoute(new FileHandler(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Files")));
 
             _task = HttpServer.ListenAsync(new IPEndPoint(IPAddress.Any, _listenerPort), false, cfg, _tokenSource.Token);
 

@@ -36,19 +36,15 @@ namespace LanleTor.PipeLine
 
         private void Worker_DoWork(object sender, DoWorkEventArgs args)
         {
-            // The token source is created here, on the worker, so Start sees a non-null source
-            // only after the worker has begun.
-            _cancelSource = new CancellationTokenSource();
-            _cancellationToken = _cancelSource.Token;
             try
             {
-                // Blocks the worker thread until the loop ends; errors are swallowed so the stop
+                // Blocks the worker thread until the loop ends; errors are logged and the stop
                 // message below is always logged.
                 RunPrivate().Wait();
             }
             catch (Exception e)
             {
-                string s = e.Message;
+                OnLog?.Invoke("Service: " + e.GetBaseException().Message);
             }
             OnLog?.Invoke("Service: stop listening...");
         }
@@ -131,7 +127,8 @@ namespace LanleTor.PipeLine
         }
 
         /// <summary>
-        /// Cancellation and other failures are swallowed; the caller checks the token instead.
+        /// Cancellation is swallowed; the caller checks the token instead. Other failures end the
+        /// loop, and Start begins it again on a new pipe.
         /// </summary>
         private async Task WaitForConnection(NamedPipeServerStream pipeServer)
         {
@@ -139,7 +136,7 @@ namespace LanleTor.PipeLine
             {
                 await pipeServer.WaitForConnectionAsync(_cancellationToken);
             }
-            catch (Exception e)
+            catch (Exception e) when (_cancellationToken.IsCancellationRequested)
             {
                 string s = e.Message;
             }
@@ -180,12 +177,16 @@ namespace LanleTor.PipeLine
         }
 
         /// <summary>
-        /// A non-null source means the worker already ran, so a second Start does nothing.
+        /// The token source is created before the worker begins, so a Stop right after it cancels
+        /// the worker. A busy worker means the loop runs, so a second Start does nothing; one that
+        /// ended on an error begins again.
         /// </summary>
         public void Start()
         {
-            if (_cancelSource == null)
+            if (!_backgroundWorker.IsBusy)
             {
+                _cancelSource = new CancellationTokenSource();
+                _cancellationToken = _cancelSource.Token;
                 _backgroundWorker.RunWorkerAsync();
             }
         }

@@ -88,7 +88,9 @@ namespace LanleTor.Server
                 return false;
             }
 
-            Byte[] bODecoded = Convert.FromBase64String(requestBody);
+            Byte[] bODecoded;
+            try { bODecoded = Convert.FromBase64String(requestBody); }
+            catch (FormatException) { return false; }
             if (bODecoded == null || bODecoded.Length < 21)
             {
                 return false;
@@ -98,7 +100,7 @@ namespace LanleTor.Server
             byte[] by = new byte[4];
             Buffer.BlockCopy(bODecoded, 0, by, 0, 4);
             int iTotalSize = Tool.ByteArrayToInt(by);
-            if (iTotalSize < 21)
+            if (iTotalSize < 21 || iTotalSize > bODecoded.Length - 4)
             {
                 return false;
             }

@@ -438,6 +438,8 @@ namespace LanleTor.Server
                     string newLine = line.TrimEnd(new char[] { (char)'\r' });
                     info.AppendLine(newLine);
                 }
+
+                this.OnLog?.Invoke(info.ToString());
             }
         }
 

@@ -120,7 +120,7 @@ namespace LanleTor.Tests
 
             // The settings are read again every few seconds: the listener moves to the new port.
             Service.WriteSettings(18072);
-            Service.WaitFor(() => Service.LogText().Contains("Push server - SUCCESS: listening at port 18072"));
+            Service.WaitFor(() => Service.LogText().Substring(logStart).Contains("Push server - SUCCESS: listening at port 18072"));
             Assert.Equal("OK", Service.Get("iclock/ping?SN=" + marker, 18072));
 
             service.Dispose();
@@ -133,6 +133,12 @@ namespace LanleTor.Tests
             Assert.Contains("Service: stop listening...", log);
             Assert.EndsWith("Service stopped" + Environment.NewLine, log);
             Assert.Throws<WebException>(() => Service.Get("iclock/ping?SN=" + marker, 18072));
+
+            // A stop right after the start still ends the pipe.
+            var pipe = new PipeLine.PipeServer(service.TaskMain);
+            pipe.Start();
+            pipe.Stop();
+            Assert.Throws<TimeoutException>(() => Service.Pipe("Solnovan Service"));
         }
     }
 }

@@ -163,8 +163,13 @@ namespace LanleTor.Tests
             Assert.Equal("RegistryCode=" + sn, Service.Post("iclock/registry?SN=" + sn, "DeviceType=acc"));
             Assert.Contains("Realtime=1", Service.Post("iclock/push?SN=" + sn, ""));
 
-            File.WriteAllText("served.txt", sn);
-            Assert.Equal(sn, Service.Get("served.txt"));
+            // Files are served from Files beside LanleTor.exe, not from the working folder.
+            File.WriteAllText(sn + ".txt", sn);
+            Assert.Throws<System.Net.WebException>(() => Service.Get(sn + ".txt"));
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(TaskMain).Assembly.Location), "Files");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, sn + ".txt"), sn);
+            Assert.Equal(sn, Service.Get(sn + ".txt"));
         }
 
         [Fact]

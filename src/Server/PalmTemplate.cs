@@ -6,9 +6,9 @@ namespace LanleTor.Server
     {
         public byte Index { get; set; }
 
-        public int MajorOver { get; set; }
+        public int MajorVer { get; set; }
 
-        public int MinorOver { get; set; }
+        public int MinorVer { get; set; }
 
         public byte[] Template { get; set; }
 
@@ -26,7 +26,7 @@ namespace LanleTor.Server
             }
 
             bool bValid = false;
-            int paxType = 0;
+            int templateType = 0;
 
             string strFind;
 
@@ -57,22 +57,22 @@ namespace LanleTor.Server
                 strFind = Tool.GetTagValue(aux, "majorver");
                 if (!string.IsNullOrWhiteSpace(strFind))
                 {
-                    MajorOver = Tool.ToInt(strFind);
+                    MajorVer = Tool.ToInt(strFind);
                     continue;
                 }
 
                 strFind = Tool.GetTagValue(aux, "minorver");
                 if (!string.IsNullOrWhiteSpace(strFind))
                 {
-                    MinorOver = Tool.ToInt(strFind);
+                    MinorVer = Tool.ToInt(strFind);
                     continue;
                 }
 
                 strFind = Tool.GetTagValue(aux, "type");
                 if (!string.IsNullOrWhiteSpace(strFind))
                 {
-                    paxType = Tool.ToInt(strFind);
-                    if (paxType != 8)
+                    templateType = Tool.ToInt(strFind);
+                    if (templateType != 8)
                     {
                         return false;
                     }
@@ -86,7 +86,7 @@ namespace LanleTor.Server
                 }
             }
 
-            if (bValid && paxType == 8)
+            if (bValid && templateType == 8)
             {
                 return true;
             }
@@ -102,8 +102,8 @@ namespace LanleTor.Server
                     Constants.Table_BioData,
                     userId,
                     Index,
-                    MajorOver,
-                    MinorOver,
+                    MajorVer,
+                    MinorVer,
                     Convert.ToBase64String(Template));
             }
             else
@@ -111,8 +111,8 @@ namespace LanleTor.Server
                 return string.Format("Pin={0}\tNo=0\tIndex={1}\tValid=1\tDuress=0\tType=8\tMajorVer={2}\tMinorVer={3}\tFormat=0\tTmp={4}",
                     userId,
                     Index,
-                    MajorOver,
-                    MinorOver,
+                    MajorVer,
+                    MinorVer,
                     Convert.ToBase64String(Template));
             }
         }
@@ -134,12 +134,12 @@ namespace LanleTor.Server
             // Index
             byteData[2] = Index;
 
-            // MajorOver
-            by = Tool.ShortToByteArray((short)MajorOver);
+            // MajorVer
+            by = Tool.ShortToByteArray((short)MajorVer);
             Buffer.BlockCopy(by, 0, byteData, 3, by.Length);
 
-            // MinorOver
-            by = Tool.ShortToByteArray((short)MinorOver);
+            // MinorVer
+            by = Tool.ShortToByteArray((short)MinorVer);
             Buffer.BlockCopy(by, 0, byteData, 5, by.Length);
 
             // Template
@@ -163,10 +163,10 @@ namespace LanleTor.Server
 
             byte[] by = new byte[2];
             Buffer.BlockCopy(byteData, iOffset + 1, by, 0, 2);
-            MajorOver = Tool.ByteArrayToShort(by);
+            MajorVer = Tool.ByteArrayToShort(by);
 
             Buffer.BlockCopy(byteData, iOffset + 3, by, 0, 2);
-            MinorOver = Tool.ByteArrayToShort(by);
+            MinorVer = Tool.ByteArrayToShort(by);
 
             int iSizeTemplate = iSize - 5;
             Template = new byte[iSizeTemplate];

@@ -88,19 +88,19 @@ namespace LanleTor.Server
                 return false;
             }
 
-            Byte[] bODecoded;
-            try { bODecoded = Convert.FromBase64String(requestBody); }
+            Byte[] baDecoded;
+            try { baDecoded = Convert.FromBase64String(requestBody); }
             catch (FormatException) { return false; }
-            if (bODecoded == null || bODecoded.Length < 21)
+            if (baDecoded == null || baDecoded.Length < 21)
             {
                 return false;
             }
 
             // Total bytes readed
             byte[] by = new byte[4];
-            Buffer.BlockCopy(bODecoded, 0, by, 0, 4);
+            Buffer.BlockCopy(baDecoded, 0, by, 0, 4);
             int iTotalSize = Tool.ByteArrayToInt(by);
-            if (iTotalSize < 21 || iTotalSize > bODecoded.Length - 4)
+            if (iTotalSize < 21 || iTotalSize > baDecoded.Length - 4)
             {
                 return false;
             }
@@ -110,7 +110,7 @@ namespace LanleTor.Server
             {
                 // -- Size
                 by = new byte[2];
-                Buffer.BlockCopy(bODecoded, iOffset, by, 0, 2);
+                Buffer.BlockCopy(baDecoded, iOffset, by, 0, 2);
                 int iSize = Tool.ByteArrayToShort(by);
 
                 if (iSize < 200 || iSize > (iTotalSize - iOffset + 2))
@@ -119,7 +119,7 @@ namespace LanleTor.Server
                 }
 
                 PalmTemplate tp = new PalmTemplate();
-                if (tp.FromByteArray(bODecoded, iOffset + 2, iSize))
+                if (tp.FromByteArray(baDecoded, iOffset + 2, iSize))
                 {
                     Templates.Add(tp);
                 }

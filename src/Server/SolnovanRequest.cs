@@ -19,14 +19,14 @@ namespace LanleTor.Server
             response.SetNonCacheable();
 
             string serialNumber = string.Empty;
-            SolnovanType typel = SolnovanType.Unknown;
+            SolnovanType type = SolnovanType.Unknown;
             string responseContent = string.Empty;
 
             // When the serial number or request type cannot be read from the request, no device is
             // looked up and result code 99 is returned.
-            if (Tool.ToSolnovanRequestParameters(request, out serialNumber, out typel))
+            if (Tool.ToSolnovanRequestParameters(request, out serialNumber, out type))
             {
-                responseContent = await Global.ZKManager.SolnovanRequest(serialNumber, typel, request);
+                responseContent = await Global.ZKManager.SolnovanRequest(serialNumber, type, request);
             }
             else
             {

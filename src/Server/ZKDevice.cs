@@ -1132,7 +1132,7 @@ namespace LanleTor.Server
         public void InitialiseDataFile()
         {
             _dataFile = new DataFile(_serialNumber);
-            _dataFile.InitialseLastRecord(_lastRecord);
+            _dataFile.InitialiseLastRecord(_lastRecord);
             _backgroundWorker.RunWorkerAsync();
         }
 
@@ -1281,7 +1281,7 @@ namespace LanleTor.Server
                                 }
 
                                 records.Add(newRecord);
-                                lastRecord.FromRecod(newRecord);
+                                lastRecord.FromRecord(newRecord);
                             }
                         }
                     }

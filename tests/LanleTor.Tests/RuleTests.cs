@@ -135,7 +135,7 @@ namespace LanleTor.Tests
 
             var restarted = new DataFile(sn);
             var lastAfterRestart = new Record();
-            restarted.InitialseLastRecord(lastAfterRestart);
+            restarted.InitialiseLastRecord(lastAfterRestart);
             List<Record> waiting = restarted.BeginRecordsToSend(out count);
             Assert.Equal(1, count);
             Assert.Equal("3", waiting[0].Pin);

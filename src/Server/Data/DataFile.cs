@@ -51,13 +51,13 @@ namespace LanleTor.Server.Data
         /// <summary>
         /// Fills the given record with the last one accepted for this terminal, if any.
         /// </summary>
-        public void InitialseLastRecord(Record record)
+        public void InitialiseLastRecord(Record record)
         {
             lock (this)
             {
                 if (_lastRecord != null)
                 {
-                    record.FromRecod(_lastRecord);
+                    record.FromRecord(_lastRecord);
                 }
             }
         }

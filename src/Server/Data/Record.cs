@@ -62,7 +62,7 @@ namespace LanleTor.Server.Data
             return this.Time == lastRecord.Time && (!this.Pin.Equals(lastRecord.Pin) || this.Event != lastRecord.Event);
         }
 
-        internal void FromRecod(Record record)
+        internal void FromRecord(Record record)
         {
             this.Time = record.Time;
             this.Pin = record.Pin;

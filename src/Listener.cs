@@ -63,7 +63,7 @@ namespace LanleTor
 
             // start the server 
             ServerConfig cfg = new ServerConfig()
-                .AddLogger((Ceen.ILogger)new Ceen.Httpd.Logging.CLFStdOut())
+                .AddLogger(new Ceen.Httpd.Logging.CLFStdOut())
                 .AddRoute("/iclock/cdata", new Server.ZkRequestCData())
                 .AddRoute("/iclock/getrequest", new Server.ZkRequestGetNextMessage())
                 .AddRoute("/iclock/push", new Server.ZkRequestPush())

@@ -111,7 +111,7 @@ namespace LanleTor
 
                         if (bFirst)
                         {
-                            string strMsg = "Service started: version " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.ToString();
+                            string strMsg = "Service started: version " + FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
                             WriteMessage(strMsg);
                         }
 

@@ -136,9 +136,8 @@ namespace LanleTor.PipeLine
             {
                 await pipeServer.WaitForConnectionAsync(_cancellationToken);
             }
-            catch (Exception e) when (_cancellationToken.IsCancellationRequested)
+            catch (Exception) when (_cancellationToken.IsCancellationRequested)
             {
-                string s = e.Message;
             }
         }
         /// <summary>
@@ -150,9 +149,8 @@ namespace LanleTor.PipeLine
             {
                 return await pipeServer.ReadAsync(readData, 0, readData.Length, _cancellationToken);
             }
-            catch (Exception e)
+            catch
             {
-                string s = e.Message;
             }
             return 0;
         }
@@ -163,9 +161,8 @@ namespace LanleTor.PipeLine
                 await pipeServer.WriteAsync(writeData, 0, writeData.Length, _cancellationToken);
                 await pipeServer.FlushAsync(_cancellationToken);
             }
-            catch (Exception e)
+            catch
             {
-                string s = e.Message;
             }
         }
 

@@ -46,7 +46,6 @@ namespace LanleTor.Server
                     //se decodifico correctamente, lo guardamos.
                     AddTemplate(template);
                 }
-                else template = null;
             }
 
             return (Templates.Count > 0);
@@ -123,7 +122,6 @@ namespace LanleTor.Server
                 {
                     Templates.Add(tp);
                 }
-                else tp = null;
 
                 iOffset += iSize + 2;
             }
@@ -158,8 +156,6 @@ namespace LanleTor.Server
                 {
                     Buffer.BlockCopy(tpArray, 0, byteData, iOffset, tpArray.Length);
                     iOffset += tpArray.Length;
-
-                    tpArray = null;
                 }
             }
 

@@ -389,7 +389,7 @@ namespace LanleTor.Server
 
                     foreach (var line in lines)
                     {
-                        string newLine = line.TrimEnd(new char[] { (char)'\r' });
+                        string newLine = line.TrimEnd(new char[] { '\r' });
                         // Template data is replaced by "YES" so that large biometric blobs are not
                         // written to the log. Nothing is replaced if "tmp=" ends the line.
                         int index = newLine.IndexOf("tmp=");
@@ -418,7 +418,7 @@ namespace LanleTor.Server
 
                     foreach (var line in lines)
                     {
-                        string newLine = line.TrimEnd(new char[] { (char)'\r' });
+                        string newLine = line.TrimEnd(new char[] { '\r' });
                         info.AppendLine(newLine);
                     }
 
@@ -435,7 +435,7 @@ namespace LanleTor.Server
 
                 foreach (var line in lines)
                 {
-                    string newLine = line.TrimEnd(new char[] { (char)'\r' });
+                    string newLine = line.TrimEnd(new char[] { '\r' });
                     info.AppendLine(newLine);
                 }
 
@@ -1304,8 +1304,6 @@ namespace LanleTor.Server
                 _dataFile.AddRecords(records);
                 records.Clear();
             }
-
-            records = null;
         }
     }
 }

@@ -118,7 +118,7 @@ namespace LanleTor.Server
 
             var map = new ZKDeviceMap();
             var package = new ZKDeviceCommands(this.NextPackageId);
-            package.AddCommand(this.NextCommandId, string.Format("GET OPTIONS {0}", map.DeviceOptions), true);
+            package.AddCommand(this.NextCommandId, string.Format("{0} {1}", Constants.Command_GetOptions, map.DeviceOptions), true);
             package.ExecutionSeconds = 5;
             package.AutoDelete = true;
             // It is inserted at position 0 because NextMessage serves packages in list order.
@@ -357,9 +357,9 @@ namespace LanleTor.Server
                     this.Counts.Users = 0;
                 }
             }
-            else if (queryData.TableName.Equals("userpic"))
+            else if (queryData.TableName.Equals(Constants.Table_UserPicture))
             {
-                this.Counts.UserPictures = Tool.GetIntegerParameter("userpic", queryData.Body);
+                this.Counts.UserPictures = Tool.GetIntegerParameter(Constants.Table_UserPicture, queryData.Body);
 
                 if (this.Counts.UserPictures < 0)
                 {
@@ -1052,7 +1052,7 @@ namespace LanleTor.Server
             }
             else if (command.Equals(Constants.CountQuery_UserPictures))
             {
-                result += string.Format("\t{0}={1}", "userpicture", this.Counts.UserPictures);
+                result += string.Format("\t{0}={1}", Constants.SolnovanParameter_TablePicture, this.Counts.UserPictures);
             }
             else if (command.Equals(Constants.CountQuery_Users))
             {
